@@ -7,11 +7,12 @@ using VelbeTec.Core.FaaS.Models;
 
 namespace VelbeTec.Core.FaaS;
 
-public sealed class FaasException : Exception
+public sealed class FaasException(string operation, HttpStatusCode statusCode, string detail)
+  : Exception($"FaaS {operation} failed with {(int)statusCode} {statusCode}: {detail}")
 {
-  public string Operation { get; }
-  public HttpStatusCode StatusCode { get; }
-  public string Detail { get; }
+  public string Operation { get; } = operation;
+  public HttpStatusCode StatusCode { get; } = statusCode;
+  public string Detail { get; } = detail;
 }
 
 public sealed class FaasGateway : IFaasGateway
