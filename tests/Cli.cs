@@ -18,6 +18,7 @@ internal static class Cli
         start.ArgumentList.Add(cliDll);
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["NO_COLOR"] = "1";
+        start.Environment["NUGET_PACKAGES"] = Scaffold.PackagesCache;
         start.Environment.Remove("FORCE_COLOR");
         if (gatewayUrl == null) start.Environment.Remove("FAAS_GATEWAY_URL");
         else start.Environment["FAAS_GATEWAY_URL"] = gatewayUrl;

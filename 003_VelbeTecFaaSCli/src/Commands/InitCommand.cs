@@ -81,7 +81,8 @@ internal static class InitCommand
 
         // Create .sln
         if (!jsonMode) Output.Step($"Creating solution file {Output.Id(name + ".sln")}…");
-        var slnResult = await ProcessRunner.RunAsync("dotnet", $"new sln -n \"{name}\"", absOutput);
+        // The .NET 10 SDK writes .slnx unless told otherwise; the steps below edit <name>.sln.
+        var slnResult = await ProcessRunner.RunAsync("dotnet", $"new sln -n \"{name}\" --format sln", absOutput);
         if (slnResult != 0)
             throw new CliError("Failed to create solution file.", $"`dotnet new sln` returned exit code {slnResult}.",
                 "Verify the .NET 10 SDK is installed.");
