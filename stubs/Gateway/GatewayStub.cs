@@ -68,9 +68,10 @@ public static class GatewayStub
     // Archives travel base64 inside JSON, so bodies of a published function exceed the default limit.
     builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = 512 * 1024 * 1024);
     var app = builder.Build();
+    // One lock for all routes: the stand-in serves a person or a test, not a load.
     var state = new State();
 
-    // One lock for all routes: the stand-in serves a person or a test, not a load.
+    // Refused requests answer as the backend does ({"error"}) or as the gateway does (plain text).
     app.Use(async (ctx, next) =>
     {
       try
