@@ -281,8 +281,7 @@ public static class GatewayStub
       lock (state)
       {
         var function = state.Functions.GetValueOrDefault(name) ?? throw new BadRequest(404, $"Function '{name}' not found");
-        var lines = function.Logs.Where(l => l.At >= since).ToList();
-        return Results.Json(lines.Skip(Math.Max(0, lines.Count - tail)).Select(l => new { timestamp = l.At, text = l.Text }));
+        return Results.Json(function.Logs.Where(l => l.At >= since).TakeLast(tail).Select(l => new { timestamp = l.At, text = l.Text }));
       }
     });
   }
@@ -350,7 +349,7 @@ public static class GatewayStub
       {
         var function = state.Functions.GetValueOrDefault(name) ?? throw new BadRequest(404, $"function {name} not found");
         var lines = function.Logs.Where(l => since == null || l.At >= since).ToList();
-        if (tail > 0) lines = lines.Skip(Math.Max(0, lines.Count - tail.Value)).ToList();
+        if (tail > 0) lines = lines.TakeLast(tail.Value).ToList();
         // One JSON object per line, as the gateway streams its logs.
         var ndjson = string.Join("\n", lines.Select(l => JsonSerializer.Serialize(
           new FunctionLogEntry { Timestamp = l.At, Name = name, Instance = name + "-0", Text = l.Text }))) + "\n";
