@@ -32,11 +32,6 @@ public static class FaasExample
   {
     app.MapMethods(path, [method], async (HttpContext ctx) =>
     {
-      // The handlers read Body.Length, which a request stream does not know: buffer it first.
-      var body = new MemoryStream();
-      await ctx.Request.Body.CopyToAsync(body, ctx.RequestAborted);
-      body.Position = 0;
-      ctx.Request.Body = body;
       try
       {
         var (status, reply) = await handle(ctx.RequestServices.GetRequiredService<THandler>(), ctx.Request);

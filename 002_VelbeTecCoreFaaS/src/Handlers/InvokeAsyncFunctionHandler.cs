@@ -20,8 +20,12 @@ public class InvokeAsyncFunctionHandler(IFaasGateway gateway)
     if (string.IsNullOrWhiteSpace(functionName))
       return (400, JsonSerializer.Serialize(new { error = "Query parameter 'name' is required." }, JsonOptions));
 
+    // A request stream does not know its length, so it is buffered before the check.
+    var payload = new MemoryStream();
+    await request.Body.CopyToAsync(payload, request.HttpContext.RequestAborted);
+    payload.Position = 0;
     // An empty body sends no content, so the gateway gets a POST with no payload.
-    var content = request.Body.Length > 0 ? new System.Net.Http.StreamContent(request.Body) : null;
+    var content = payload.Length > 0 ? new System.Net.Http.StreamContent(payload) : null;
     await gateway.InvokeAsyncFire(functionName, content, request.HttpContext.RequestAborted);
 
     // 202 means the gateway accepted the call. The function may still fail later.

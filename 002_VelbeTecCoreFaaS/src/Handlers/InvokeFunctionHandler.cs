@@ -20,8 +20,12 @@ public class InvokeFunctionHandler(IFaasGateway gateway)
     if (string.IsNullOrWhiteSpace(functionName))
       return (400, JsonSerializer.Serialize(new { error = "Query parameter 'name' is required." }, JsonOptions));
 
+    // A request stream does not know its length, so it is buffered before the check.
+    var payload = new MemoryStream();
+    await request.Body.CopyToAsync(payload, request.HttpContext.RequestAborted);
+    payload.Position = 0;
     // A zero-length body is sent as no content instead of an empty stream.
-    var content = request.Body.Length > 0 ? new System.Net.Http.StreamContent(request.Body) : null;
+    var content = payload.Length > 0 ? new System.Net.Http.StreamContent(payload) : null;
     using var response = await gateway.InvokeAsync(functionName, content, request.HttpContext.RequestAborted);
     var body = await response.Content.ReadAsStringAsync(request.HttpContext.RequestAborted);
 
