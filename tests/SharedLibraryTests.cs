@@ -40,6 +40,9 @@ public class SharedLibraryTests
     {
         Assert.Equal("Request body exceeds maximum size",
             (await RequestReader.ReadBodyAsync<ConfigSetRequest>(Request("{}", Constants.Limits.MaxRequestBodySize + 1))).Error);
+        // Without a declared length, as in a chunked upload, the body itself is held to the limit.
+        var unsized = new FunctionRequest(new MemoryStream(Encoding.UTF8.GetBytes("{}".PadRight(Constants.Limits.MaxRequestBodySize + 1))), null, _ => null!);
+        Assert.Equal("Request body exceeds maximum size", (await RequestReader.ReadBodyAsync<ConfigSetRequest>(unsized)).Error);
         Assert.Equal(Constants.ErrorMessages.InvalidJsonBody, (await RequestReader.ReadBodyAsync<ConfigSetRequest>(Request("  "))).Error);
         Assert.Equal(Constants.ErrorMessages.InvalidJsonBody, (await RequestReader.ReadBodyAsync<ConfigSetRequest>(Request("null"))).Error);
         Assert.Equal(Constants.ErrorMessages.InvalidJsonBody, (await RequestReader.ReadBodyAsync<ConfigSetRequest>(Request("{bad"))).Error);

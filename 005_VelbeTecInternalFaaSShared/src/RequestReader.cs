@@ -27,14 +27,17 @@ public static class RequestReader
         try
         {
             // The declared length is checked before any read, so an oversized Content-Length is
-            // refused without buffering it.
+            // refused without buffering it; a body without one is read only up to the limit.
             if (request.ContentLength > Constants.Limits.MaxRequestBodySize)
             {
                 return (null, "Request body exceeds maximum size");
             }
 
-            using var reader = new StreamReader(request.Body);
-            var json = await reader.ReadToEndAsync();
+            var json = await ReadCappedAsync(request.Body);
+            if (json == null)
+            {
+                return (null, "Request body exceeds maximum size");
+            }
 
             if (string.IsNullOrWhiteSpace(json))
             {
@@ -71,8 +74,11 @@ public static class RequestReader
                 return (null, "Request body exceeds maximum size");
             }
 
-            using var reader = new StreamReader(request.Body);
-            var json = await reader.ReadToEndAsync();
+            var json = await ReadCappedAsync(request.Body);
+            if (json == null)
+            {
+                return (null, "Request body exceeds maximum size");
+            }
 
             if (string.IsNullOrWhiteSpace(json))
             {
@@ -106,8 +112,11 @@ public static class RequestReader
                 return (default, "Request body exceeds maximum size");
             }
 
-            using var reader = new StreamReader(request.Body);
-            var json = await reader.ReadToEndAsync();
+            var json = await ReadCappedAsync(request.Body);
+            if (json == null)
+            {
+                return (default, "Request body exceeds maximum size");
+            }
 
             if (string.IsNullOrWhiteSpace(json))
             {
@@ -123,5 +132,22 @@ public static class RequestReader
         {
             return (default, "Invalid JSON body");
         }
+    }
+
+    /// <summary>
+    /// Reads at most one byte past the limit, so a body sent without a declared length gives null
+    /// once it is too large, without buffering all of it.
+    /// </summary>
+    private static async Task<string?> ReadCappedAsync(Stream body)
+    {
+        var buffer = new byte[Constants.Limits.MaxRequestBodySize + 1];
+        var length = await body.ReadAtLeastAsync(buffer, buffer.Length, throwOnEndOfStream: false);
+        if (length > Constants.Limits.MaxRequestBodySize)
+        {
+            return null;
+        }
+
+        using var reader = new StreamReader(new MemoryStream(buffer, 0, length));
+        return await reader.ReadToEndAsync();
     }
 }
