@@ -53,7 +53,7 @@ internal static class ApiKeyProvisioner
                     throw new CliError(
                         "API key '" + resolvedName + "' already exists and the rename was declined.",
                         null,
-                        $"Revoke the existing key (`velbetec-cli apikey-revoke --game-id {gameId} --key-id {existing.KeyIdByName[resolvedName]}`) or re-run and accept the suggested name.");
+                        $"Revoke the existing key (`velbetec-cli apikey-revoke --game-id {gameId} --key-id {existing.KeyIdByName.GetValueOrDefault(resolvedName, "unknown")}`) or re-run and accept the suggested name.");
                 }
                 // The suggested name is not re-checked against the server, so a key created
                 // meanwhile with that name is not detected here.
