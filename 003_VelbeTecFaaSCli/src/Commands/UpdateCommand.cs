@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using VelbeTec.FaaS.Cli.Application;
 using VelbeTec.FaaS.Cli.Ui;
-using AAnsi = VelbeTec.FaaS.Cli.Ui.Ansi;
 using static VelbeTec.FaaS.Cli.Ui.Output;
 
 namespace VelbeTec.FaaS.Cli.Commands;
@@ -131,7 +130,7 @@ internal static class UpdateCommand
     }
 
     private static void WriteField(string key, string value, int width = 9) =>
-        Console.WriteLine($"  {AAnsi.PadVisibleRight(DimText(key), width)}  {value}");
+        Console.WriteLine($"  {Ansi.PadVisibleRight(DimText(key), width)}  {value}");
 
     private static string FormatBytes(long bytes)
     {
