@@ -34,11 +34,11 @@ internal static class ApikeyListCommand
             return 0;
         }
 
-        using JsonDocument items = JsonDocument.Parse(json);
-        JsonElement arr = items.RootElement;
+        using JsonDocument parsed = JsonDocument.Parse(json);
+        JsonElement root = parsed.RootElement;
         // A missing, non-array or empty items property is all reported as "no keys" with exit code
         // 0.
-        if (!arr.TryGetProperty("items", out JsonElement list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() == 0)
+        if (!root.TryGetProperty("items", out JsonElement list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() == 0)
         {
             Output.Line(Output.DimText($"No API keys for game {gameId}."));
             return 0;

@@ -32,8 +32,8 @@ internal static class EntityListCommand
         if (jsonMode)
         {
             // JSON mode re-serializes the whole response so its shape passes through unchanged.
-            using var doc0 = JsonDocument.Parse(responseRaw);
-            Console.WriteLine(JsonSerializer.Serialize(doc0.RootElement, JsonOptions.Default));
+            using var rawDoc = JsonDocument.Parse(responseRaw);
+            Console.WriteLine(JsonSerializer.Serialize(rawDoc.RootElement, JsonOptions.Default));
             return 0;
         }
 
