@@ -181,8 +181,8 @@ internal static class PublishCommand
         {
             var project = Path.GetFileNameWithoutExtension(action.Project.CsprojPath);
             var actionLabel = action.Kind == PublishPlanner.ActionKind.Deploy
-                ? Ansi.Paint("deploy", "\u001B[92m")
-                : Ansi.Paint("update", "\u001B[93m");
+                ? Ansi.Paint("deploy", SuccessColor)
+                : Ansi.Paint("update", WarnColor);
             table.AddRow(project, Id(action.Project.PascalName), actionLabel);
         }
 
@@ -202,11 +202,11 @@ internal static class PublishCommand
         foreach (var result in results)
         {
             var actionLabel = result.Action.Kind == PublishPlanner.ActionKind.Deploy
-                ? Ansi.Paint("deploy", "\u001B[92m")
-                : Ansi.Paint("update", "\u001B[93m");
+                ? Ansi.Paint("deploy", SuccessColor)
+                : Ansi.Paint("update", WarnColor);
             var status = result.Success
-                ? Ansi.Paint("✓ ok", "\u001B[92m")
-                : Ansi.Paint("✗ " + (result.Error ?? "failed"), "\u001B[91m");
+                ? Ansi.Paint("✓ ok", SuccessColor)
+                : Ansi.Paint("✗ " + (result.Error ?? "failed"), ErrorColor);
             table.AddRow(Id(result.Action.Project.PascalName), actionLabel, status);
         }
 

@@ -71,12 +71,12 @@ internal static partial class LogFormatter
     }
 
     /// <summary>
-    /// Unknown level strings fall back to dim; `crit` uses an inline bold-plus-bright-red code
-    /// because no palette entry covers it.
+    /// Unknown level strings fall back to dim; `crit` joins bold and bright red here because no
+    /// palette entry covers it.
     /// </summary>
     private static string ColorFor(string level) => level switch
     {
-        "crit" => "\x1b[1m\x1b[91m",
+        "crit" => Ansi.Bold + Ansi.BrightRed,
         "fail" => Output.ErrorColor,
         "warn" => Output.WarnColor,
         "info" => Output.SuccessColor,

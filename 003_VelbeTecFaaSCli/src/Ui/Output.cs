@@ -6,21 +6,21 @@ internal static class Output
 {
     // Palette helpers — callers rarely need the raw codes, but anywhere the UI paints something
     // explicit (table headings, panel titles) uses one of these so the theme stays coherent.
-    internal const string SuccessColor = "\x1b[92m";
+    internal const string SuccessColor = Ansi.BrightGreen;
     /// <summary>
     /// Codes are raw SGR sequences and carry no reset; Ansi.Paint is expected to close them, so
     /// only pass them to the Paint helpers.
     /// </summary>
-    internal const string ErrorColor = "\x1b[91m";
-    internal const string WarnColor = "\x1b[93m";
-    internal const string InfoColor = "\x1b[96m";
-    internal const string IdColor = "\x1b[36m";
-    internal const string DimColor = "\x1b[90m";
+    internal const string ErrorColor = Ansi.BrightRed;
+    internal const string WarnColor = Ansi.BrightYellow;
+    internal const string InfoColor = Ansi.BrightCyan;
+    internal const string IdColor = Ansi.Cyan;
+    internal const string DimColor = Ansi.Grey;
     /// <summary>
     /// Two sequences concatenated (bold, then white), so this entry is longer than the single-code
     /// colours.
     /// </summary>
-    internal const string HeadingColor = "\x1b[1m\x1b[37m";
+    internal const string HeadingColor = Ansi.Bold + Ansi.White;
 
     // Unicode glyphs used as list/step bullets. Kept tightly scoped to single-glyph markers;
     // multi-line flourishes live in Panel.
@@ -82,7 +82,7 @@ internal static class Output
     /// <summary>
     /// Bold is inline here rather than a palette constant; it has no colour.
     /// </summary>
-    internal static string Bold(string value) => Ansi.Paint(value, "\x1b[1m");
+    internal static string Bold(string value) => Ansi.Paint(value, Ansi.Bold);
 
     internal static string DimText(string value) => Ansi.Paint(value, DimColor);
 
