@@ -96,7 +96,7 @@ public class Program
                 _ => ReportUnknownCommand(args[0])
             };
         }
-        catch (Exception ex) when (ex is not OutOfMemoryException and not System.StackOverflowException)
+        catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
         {
             // Any exception that escapes a command handler is rendered through
             // ErrorRenderer so --json consumers see a stable structured shape

@@ -71,7 +71,6 @@ internal static class DeleteCommand
         // The path is made absolute before resolving, so a relative --src is taken from the
         // current directory.
         var srcDir = Path.GetFullPath(Application.ArgParser.GetValue(args, "--src") ?? Directory.GetCurrentDirectory());
-        var resolved = Application.NameResolver.Resolve(srcDir);
-        return resolved.Pascal;
+        return Application.NameResolver.Resolve(srcDir).Pascal;
     }
 }

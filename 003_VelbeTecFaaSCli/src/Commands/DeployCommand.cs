@@ -109,18 +109,18 @@ internal static class DeployCommand
     {
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(body);
-            return doc.RootElement.TryGetProperty("jobId", out var j) && j.ValueKind == System.Text.Json.JsonValueKind.String
+            using var doc = JsonDocument.Parse(body);
+            return doc.RootElement.TryGetProperty("jobId", out var j) && j.ValueKind == JsonValueKind.String
                 ? j.GetString()
                 : null;
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return null;
         }
     }
 
-    private static void RenderSummary(Application.JobResult result, string service, string tag, string ns)
+    private static void RenderSummary(Application.JobResult result, string service, string tag, string? ns)
     {
         Console.WriteLine();
         Ui.Output.Success($"Deployed {Ui.Output.Id(service)}");
@@ -158,7 +158,7 @@ internal static class DeployCommand
         await Application.ErrorRenderer.EnsureSuccessAsync(resp, "check existing functions");
         var body = await resp.Content.ReadAsStringAsync();
 
-        using var doc = System.Text.Json.JsonDocument.Parse(body);
+        using var doc = JsonDocument.Parse(body);
         foreach (var svc in doc.RootElement.EnumerateArray())
         {
             if (string.Equals(svc.GetProperty("name").GetString(), pascalName, StringComparison.Ordinal))

@@ -69,7 +69,7 @@ internal static class LogsCommand
             // Server timestamps are shown in the machine's local zone, time of day only, so
             // entries across midnight carry no date.
             string localTime = when.ToLocalTime().ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture);
-            string? text = entry.GetProperty("text").GetString() ?? "";
+            string text = entry.GetProperty("text").GetString() ?? "";
             Console.WriteLine(Output.DimText(localTime) + "  " + LogFormatter.Format(text));
         }
         return 0;

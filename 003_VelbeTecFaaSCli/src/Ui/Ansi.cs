@@ -94,7 +94,7 @@ internal static class Ansi
         if (VisibleLength(text) <= width) return text;
 
         var target = width - 1; // reserve one column for '…'
-        var sb = new System.Text.StringBuilder(text.Length);
+        var sb = new StringBuilder(text.Length);
         int visible = 0;
         for (int i = 0; i < text.Length; i++)
         {
@@ -154,8 +154,8 @@ internal static class Ansi
     {
         try
         {
-            if (Console.OutputEncoding.CodePage != System.Text.Encoding.UTF8.CodePage)
-                Console.OutputEncoding = System.Text.Encoding.UTF8;
+            if (Console.OutputEncoding.CodePage != Encoding.UTF8.CodePage)
+                Console.OutputEncoding = Encoding.UTF8;
         }
         catch
         {
