@@ -26,7 +26,7 @@ public sealed class FaasGateway : IFaasGateway
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
   };
 
-  private HttpClient _httpClient;
+  private readonly HttpClient _httpClient;
   private readonly string _functionPrefix;
 
   public FaasGateway(HttpClient httpClient, IOptions<FaasOptions> options)

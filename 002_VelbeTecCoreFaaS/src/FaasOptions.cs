@@ -12,7 +12,7 @@ public sealed class FaasOptions
   /// Route prefix for synchronous invokes. A trailing slash is removed when the gateway is built.
   /// </summary>
   public string FunctionPrefix { get; set; } = "/function";
-  public bool DisplayLogs { get; set; } = false;
+  public bool DisplayLogs { get; set; }
   public string? Username { get; set; }
   public string? Password { get; set; }
   public string? TemplatesBaseUrl { get; set; }

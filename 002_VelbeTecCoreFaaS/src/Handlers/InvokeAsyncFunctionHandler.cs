@@ -25,7 +25,7 @@ public class InvokeAsyncFunctionHandler(IFaasGateway gateway)
     await request.Body.CopyToAsync(payload, request.HttpContext.RequestAborted);
     payload.Position = 0;
     // An empty body sends no content, so the gateway gets a POST with no payload.
-    var content = payload.Length > 0 ? new System.Net.Http.StreamContent(payload) : null;
+    var content = payload.Length > 0 ? new StreamContent(payload) : null;
     await gateway.InvokeAsyncFire(functionName, content, request.HttpContext.RequestAborted);
 
     // 202 means the gateway accepted the call. The function may still fail later.

@@ -25,7 +25,7 @@ public class InvokeFunctionHandler(IFaasGateway gateway)
     await request.Body.CopyToAsync(payload, request.HttpContext.RequestAborted);
     payload.Position = 0;
     // A zero-length body is sent as no content instead of an empty stream.
-    var content = payload.Length > 0 ? new System.Net.Http.StreamContent(payload) : null;
+    var content = payload.Length > 0 ? new StreamContent(payload) : null;
     using var response = await gateway.InvokeAsync(functionName, content, request.HttpContext.RequestAborted);
     var body = await response.Content.ReadAsStringAsync(request.HttpContext.RequestAborted);
 
