@@ -43,7 +43,7 @@ public class Program
                 builder.Configuration.AddJsonFile($"appsettings.{builder.Environment.EnvironmentName}.json", optional: true, reloadOnChange: false);
             }
 
-            var faasSection = builder.Configuration.GetSection("FaaS");
+            var faasSection = builder.Configuration.GetSection(FaasOptions.SectionName);
             var faasOptions = faasSection.Get<FaasOptions>();
 
             if (faasOptions is null || !faasSection.Exists())
